@@ -1,9 +1,6 @@
 using Common;
 using CommonControl;
 using ControllerDAL;
-using ControllerLib.Business.Component.Interface;
-using ControllerLib.Business.Event.FormMoveEvent;
-using ControllerLib.Business.Event.RefreshEvent;
 using ControllerLib.Business.Function;
 using ControllerLib.Business.Model;
 using ControllerLib.Business.ORM;
@@ -51,14 +48,14 @@ namespace ControllerLib.Business.Component
                     // timeout argument is 500.
                     bool DatabaseConnectionOK = !CommonFunction.TestConnection(strIP, int.Parse(strPort), 500);
                     // Writes happen only on a state change, which keeps the controller from being
-                    // written to every cycle. SystemState.RemoteDatabaseConnection is not updated
-                    // here.
+                    // written to every cycle.
                     if (SystemState.RemoteDatabaseConnection != DatabaseConnectionOK)
                     {
                         // Every item in the alarm group receives the same boolean before the whole
                         // group is written in one call.
                         ZJGroupAlarm.Items.ForEach(v => v.Value = DatabaseConnectionOK);
                         ZJGroupAlarm.AsyncWrite(ZJGroupAlarm.Items.ToArray(), 0);
+                        SystemState.RemoteDatabaseConnection = DatabaseConnectionOK;
                     }
                 }
             }

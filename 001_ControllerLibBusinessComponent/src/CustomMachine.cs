@@ -1,7 +1,6 @@
 using Common;
 using ControllerDAL;
 using ControllerLib.Business.ScanBarcodeProofing;
-using ControllerLib.Business.Convert;
 using ControllerLib.Business.Enum;
 using ControllerLib.Business.Join;
 using ControllerLib.Business.Model;

@@ -103,7 +103,7 @@ namespace MenuRole.Forms
                             TreeListViewItemModel tvItem = treeItem.Parent as TreeListViewItemModel;
                             cbxParentNo.SelectedValue = tvItem.MenuNo;
                         }
-                        cbxType.SelectedValue = treeItem.Type.ToString();
+                        cbxType.SelectedValue = ((int)treeItem.Type).ToString();
                         txtMenuNo.Text = treeItem.MenuNo;
                         txtMenuText.Text = treeItem.MenuText;
                         txtWordCode.Text = treeItem.WordCode;
