@@ -1,4 +1,4 @@
-// Stand-in for the maker's OPC client library: sessions, groups and subscriptions over the in-memory PLC.
+// Stand-in for the maker's OPC client library: sessions, groups, subscriptions on the in-memory PLC.
 using System.Collections.Generic;
 using System.Linq;
 using Opc.Ua.Reference.Client.Device;
@@ -53,7 +53,7 @@ namespace Opc.Ua.Reference.Client
         void AsyncWrite(Item[] items, object requestHandle);
     }
 
-    // 写入组：写入 PLC 内存后同步回调完成
+    // 写入组：写入内存 PLC 后即回调
     internal class OpcuaGroup : IOpcuaGroup
     {
         private readonly int serverNum;
@@ -73,7 +73,10 @@ namespace Opc.Ua.Reference.Client
             Item[] written = items.Where(i => i != null).ToArray();
             bool ok = Plc.PcWrite(serverNum, written);
             foreach (Item item in written)
-                (item.ResultID, item.StatusCode) = (ok, ok ? "Good" : "Bad");
+            {
+                item.ResultID = ok;
+                item.StatusCode = ok ? "Good" : "Bad";
+            }
             AsyncWriteComplete?.Invoke(written, requestHandle);
         }
     }
@@ -81,7 +84,7 @@ namespace Opc.Ua.Reference.Client
     /// <summary>订阅器</summary>
     public interface IOpcuaSubscription { }
 
-    /// <summary>订阅器：按点位名订阅，值变化时回调</summary>
+    /// <summary>订阅器：点位值变化时回调</summary>
     public class OpcuaSubscription : IOpcuaSubscription
     {
         private readonly List<Item> items;
@@ -101,7 +104,9 @@ namespace Opc.Ua.Reference.Client
             foreach (Item item in items.Where(i => i.Name == itemName))
             {
                 Item changed = item.Copy();
-                (changed.Value, changed.ResultID, changed.StatusCode) = (value, true, "Good");
+                changed.Value = value;
+                changed.ResultID = true;
+                changed.StatusCode = "Good";
                 handler?.Invoke(new[] { changed }, null);
             }
         }

@@ -44,24 +44,28 @@ namespace Opc.Ua.Reference.Client.Device
         private static readonly Dictionary<(int, string), object> values = new Dictionary<(int, string), object>();
         private static readonly List<OpcuaSubscription> subscriptions = new List<OpcuaSubscription>();
 
-        /// <summary>每次 PC 写入后逐个点位触发：(设备编号, 点位名, 值)</summary>
+        /// <summary>PC 写入的每个点位：(设备编号, 点位名, 值)</summary>
         public static event Action<int, string, object> PCWrite;
 
         /// <summary>大于 0 时拒绝 PC 写入，每拒绝一次减一</summary>
         public static int RefuseWrites { get; set; }
 
-        /// <summary>PLC 写点位：值变化时通知该设备上订阅了此点位的订阅器</summary>
+        /// <summary>PLC 写点位，值变化时通知订阅器</summary>
         public static void Write(int serverNum, string itemName, object value)
         {
-            List<OpcuaSubscription> subs;
+            Store(serverNum, itemName, value).ForEach(s => s.Notify(itemName, value));
+        }
+
+        // 存值，返回需通知的订阅器
+        private static List<OpcuaSubscription> Store(int serverNum, string itemName, object value)
+        {
             lock (sync)
             {
                 values.TryGetValue((serverNum, itemName), out object old);
-                if (Equals(old, value)) return;
+                if (Equals(old, value)) return new List<OpcuaSubscription>();
                 values[(serverNum, itemName)] = value;
-                subs = subscriptions.Where(s => s.ServerNum == serverNum).ToList();
+                return subscriptions.Where(s => s.ServerNum == serverNum).ToList();
             }
-            subs.ForEach(s => s.Notify(itemName, value));
         }
 
         /// <summary>读点位，未写过为 null</summary>
@@ -85,21 +89,19 @@ namespace Opc.Ua.Reference.Client.Device
             lock (sync) subscriptions.Add(subscription);
         }
 
-        // PC 侧写入：存值后触发 PCWrite，返回是否被接受
+        // PC 写入，返回是否被接受
         internal static bool PcWrite(int serverNum, Item[] items)
         {
-            lock (sync)
+            if (RefuseWrites > 0)
             {
-                if (RefuseWrites > 0)
-                {
-                    RefuseWrites--;
-                    return false;
-                }
+                RefuseWrites--;
+                return false;
             }
             foreach (Item item in items)
             {
-                Write(serverNum, item.Name, item.Value);
+                List<OpcuaSubscription> subs = Store(serverNum, item.Name, item.Value);
                 PCWrite?.Invoke(serverNum, item.Name, item.Value);
+                subs.ForEach(s => s.Notify(item.Name, item.Value));
             }
             return true;
         }

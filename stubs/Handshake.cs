@@ -48,26 +48,22 @@ namespace Opc.Ua.Reference.Client.Handshake
     /// <summary>PLC 请求握手：首点位变 true 触发 PLCRequest，Response 写次点位 true</summary>
     public class PLCRequestHandshake : IPLCRepuestHandshake
     {
-        private readonly IOpcuaGroup responseGroup;
+        private readonly PCRequestHandshake response;
         public event PLCRequestEventHandler PLCRequest;
 
         public PLCRequestHandshake(IOpcuaSession session, List<Item> items, string name)
         {
-            responseGroup = session.CreateGroup(items.Skip(1).Take(1).ToList(), name);
+            response = new PCRequestHandshake(session, items.Skip(1).Take(1).ToList(), name);
             new OpcuaSubscription(session, items.Take(1).ToList(), name, (values, handle) =>
             {
                 if (values.Any(v => true.Equals(v.Value))) PLCRequest?.Invoke();
             });
         }
 
-        public void Response()
-        {
-            responseGroup.Items.ForEach(i => i.Value = true);
-            responseGroup.AsyncWrite(responseGroup.Items.ToArray(), 0);
-        }
+        public void Response() => response.Start();
     }
 
-    /// <summary>握手值：按序号保存布尔值，变化时触发 ValueChange</summary>
+    /// <summary>握手值：按序号的布尔值，变化时触发 ValueChange</summary>
     public class HandshakeValue
     {
         private readonly Dictionary<int, bool> values = new Dictionary<int, bool>();

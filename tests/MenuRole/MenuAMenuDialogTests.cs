@@ -53,12 +53,11 @@ public class MenuAMenuDialogTests : IDisposable
     }
 
     // 打开对话框（Load 执行），fill 填写控件，点确定；返回显示的消息（没有则 null）
-    string Run(string act, string menuNo, Action<frm_MenuAMenu> fill, Action<frm_MenuAMenu> check = null)
+    string Run(string act, string menuNo, Action<frm_MenuAMenu> fill)
     {
         using (var f = new frm_MenuAMenu(list, nodes[menuNo], act))
         {
             f.Show();
-            check?.Invoke(f);
             fill(f);
             string text = null;
             var timer = new Timer { Interval = 50 };
@@ -143,8 +142,11 @@ public class MenuAMenuDialogTests : IDisposable
     public void Edit_RewritesFields_KeepsNumberAndType()
     {
         Load(Default);
-        Assert.Null(Run("edit", "M0101", f => Set(f, null, "X1", "改名", "7", false),
-            f => Assert.Equal("M0101", Get<TextBox>(f, "txtMenuNo").Text)));
+        Assert.Null(Run("edit", "M0101", f =>
+        {
+            Assert.Equal("M0101", Get<TextBox>(f, "txtMenuNo").Text);
+            Set(f, null, "X1", "改名", "7", false);
+        }));
         Assert.Equal("MenuNo=M0101;RoleNo=X1;MenuText=改名;WordCode=WC;Sort=7;IsValid=0;Type=1;MenuPath=NS.Form", Attrs(Find("M0101")));
         Assert.Equal(2, Find("M0101").Elements("Row").Count());
 

@@ -28,7 +28,6 @@ namespace ControllerLib.Business.ScanBarcodeProofing
     /// </summary>
     public class BarcodeScanning
     {
-        private string bsLogName = "BarcodeScanning";       //日志文件前缀
         private TanksNotify tanks;                          //料桶实时状态
         private Dictionary<string, string> systemConfig;    //系统配置
         private BucketStock dboBucketStock;                 //桶库存
@@ -46,17 +45,9 @@ namespace ControllerLib.Business.ScanBarcodeProofing
                 this.systemConfig = systemConfig;
                 int machineId;
                 if (systemConfig.ContainsKey("MachineID") && int.TryParse(systemConfig["MachineID"], out machineId)) MachineID = machineId;
-                if (systemConfig.ContainsKey("connstring") && systemConfig.ContainsKey("DBIP"))
-                {
-                    dboBucketStock = new BucketStock(string.Format(systemConfig["connstring"], systemConfig["DBIP"], 15));
-                }
-                else
-                {
-                    dboBucketStock = new BucketStock();
-                }
-                Thread thread = new Thread(ReadThread);
-                thread.IsBackground = true;
-                thread.Start();
+                dboBucketStock = systemConfig.ContainsKey("connstring") && systemConfig.ContainsKey("DBIP")
+                    ? new BucketStock(string.Format(systemConfig["connstring"], systemConfig["DBIP"], 15)) : new BucketStock();
+                new Thread(ReadThread) { IsBackground = true }.Start();
             }
             catch (Exception ex)
             {
@@ -80,10 +71,7 @@ namespace ControllerLib.Business.ScanBarcodeProofing
                         using (StreamReader reader = new StreamReader(client.GetStream(), Encoding.UTF8))
                         {
                             string line;
-                            while ((line = reader.ReadLine()) != null)
-                            {
-                                ScanLine(line.Trim());
-                            }
+                            while ((line = reader.ReadLine()) != null) ScanLine(line.Trim());
                         }
                     }
                     WriteLog("条码枪断开");
@@ -152,7 +140,7 @@ namespace ControllerLib.Business.ScanBarcodeProofing
 
         private void WriteLog(string msg)
         {
-            Log.GetIns().WriteReadmeLog(new List<string>() { msg }, Log.LogType.Debug, bsLogName);
+            Log.GetIns().WriteReadmeLog(new List<string>() { msg }, Log.LogType.Debug, "BarcodeScanning");
         }
     }
 }
