@@ -16,8 +16,7 @@ using Xunit;
 public class MenuAMenuDialogTests : IDisposable
 {
     readonly string path = Path.Combine(Path.GetTempPath(), "menu_" + Guid.NewGuid().ToString("N") + ".xml");
-    List<MenuParamModel> list;
-    Dictionary<string, TreeListViewItemModel> nodes;
+    Station.MenuFile menu;
 
     static string Row(string no, int type, string role = "", string kids = "") =>
         $"<Row MenuNo=\"{no}\" RoleNo=\"{role}\" MenuText=\"T{no}\" WordCode=\"W{no}\" Sort=\"1\" IsValid=\"1\" Type=\"{type}\" MenuPath=\"P{no}\">{kids}</Row>";
@@ -27,35 +26,18 @@ public class MenuAMenuDialogTests : IDisposable
 
     public void Dispose() => File.Delete(path);
 
-    // 写菜单文件，并像调用方一样建立列表和树
+    // 写菜单文件，并像程序一样读出列表和树
     void Load(string rows)
     {
         File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Menu>" + rows + "</Menu>");
         MenuCommon.xmlFilePathMenu = path;
-        list = new List<MenuParamModel>();
-        nodes = new Dictionary<string, TreeListViewItemModel>();
-        Build(XElement.Load(path), list, null);
-    }
-
-    void Build(XElement e, List<MenuParamModel> models, TreeListViewItemModel parent)
-    {
-        foreach (XElement r in e.Elements("Row"))
-        {
-            string A(string n) => (string)r.Attribute(n);
-            var type = (MenuType)int.Parse(A("Type"));
-            var m = new MenuParamModel { Type = type, MenuNo = A("MenuNo"), RoleNo = A("RoleNo"), MenuText = A("MenuText"), WordCode = A("WordCode"), Sort = int.Parse(A("Sort")), IsValid = A("IsValid"), MenuPath = A("MenuPath") };
-            var t = new TreeListViewItemModel { Name = m.MenuNo, Type = type, MenuNo = m.MenuNo, RoleNo = m.RoleNo, MenuText = m.MenuText, WordCode = m.WordCode, Sort = m.Sort, IsValid = m.IsValid, MenuPath = m.MenuPath };
-            models.Add(m);
-            parent?.Items.Add(t);
-            nodes[m.MenuNo] = t;
-            Build(r, m.menuParamModels, t);
-        }
+        menu = new Station.MenuFile(path);
     }
 
     // 打开对话框（Load 执行），fill 填写控件，点确定；返回显示的消息（没有则 null）
     string Run(string act, string menuNo, Action<frm_MenuAMenu> fill)
     {
-        using (var f = new frm_MenuAMenu(list, nodes[menuNo], act))
+        using (var f = new frm_MenuAMenu(menu.MenuList, menu.Find(menuNo), act))
         {
             f.Show();
             fill(f);

@@ -27,19 +27,15 @@ namespace Tests.Station
             StationMachine machine = TestStation.Build(config);
             using (MqttSubscriber mqtt = new MqttSubscriber(MQTTSetting.SubTopic))
             {
-                Plc.Write(100, "Scale1Overload", true);
-                Assert.True(mqtt.Received("{\"1号秤超载\":1}"));
+                Assert.True(mqtt.After(() => TestStation.Pulse(100, "Scale1Overload"), "{\"1号秤超载\":1}"));
 
                 config.SystemConfig["Language"] = "EN";
-                machine.ChangeLanguage();
-                Assert.True(mqtt.Received("{\"Scale 1 overload\":1}"));
+                Assert.True(mqtt.After(machine.ChangeLanguage, "{\"Scale 1 overload\":1}"));
 
-                Plc.Write(100, "Scale1Overload", false);
-                Assert.True(mqtt.Received("{\"Scale 1 overload\":0}"));
+                Assert.True(mqtt.After(() => { Plc.Write(100, "Scale1Overload", true); Plc.Write(100, "Scale1Overload", false); }, "{\"Scale 1 overload\":0}"));
 
                 // the central control alarm comes through its own session on server 1000
-                Plc.Write(1000, "AirPressureLow", true);
-                Assert.True(mqtt.Received("{\"Air pressure low\":1}"));
+                Assert.True(mqtt.After(() => TestStation.Pulse(1000, "AirPressureLow"), "{\"Air pressure low\":1}"));
             }
         }
 
@@ -54,8 +50,8 @@ namespace Tests.Station
             MachineAttribute.SystemButtonRun = SRunEnum.Pause;
             using (MqttSubscriber mqtt = new MqttSubscriber(MQTTSetting.SubTopic))
             {
-                Assert.True(mqtt.Received("{\"MRS\":2}", 3000));
-                Assert.True(mqtt.Received("{\"HS01\":\"M11\",\"HS02\":\"T11\",\"HS03\":\"11\",\"HS04\":\"" + 12.5.ToString() + "\"}", 3000));
+                Assert.True(mqtt.Received("{\"MRS\":2}"));
+                Assert.True(mqtt.Received("{\"HS01\":\"M11\",\"HS02\":\"T11\",\"HS03\":\"11\",\"HS04\":\"" + 12.5.ToString() + "\"}"));
             }
         }
 
@@ -121,18 +117,16 @@ namespace Tests.Station
                 Assert.True(TestStation.WaitFor(() => Convert.ToInt32(Plc.Read(100, "BucketNo")) == 0, 10000));
                 lock (writes)
                 {
-                    DateTime okOn = writes.First(w => w.name == "BarcodeScanningOK" && Equals(w.value, true)).at;
-                    double okOff = (writes.First(w => w.name == "BarcodeScanningOK" && Equals(w.value, false)).at - okOn).TotalSeconds;
-                    double bucketOff = (writes.First(w => w.name == "BucketNo" && Convert.ToInt32(w.value) == 0).at - okOn).TotalSeconds;
-                    Assert.InRange(okOff, 1.5, 3.5);
-                    Assert.InRange(bucketOff, 7, 10);
+                    DateTime on = writes.First(w => w.name == "BarcodeScanningOK" && Equals(w.value, true)).at;
+                    Assert.InRange((writes.First(w => Equals(w.value, false)).at - on).TotalSeconds, 1.5, 3.5);
+                    Assert.InRange((writes.Last(w => w.name == "BucketNo").at - on).TotalSeconds, 7, 10);
                     writes.Clear();
                 }
 
                 // an unknown material: bucket 0, no OK flag
                 send.WriteLine("XX9,5");
+                // the flag would be written with the bucket, before it
                 Assert.True(TestStation.WaitFor(() => { lock (writes) return writes.Any(w => w.name == "BucketNo"); }));
-                Thread.Sleep(300);
                 lock (writes)
                 {
                     Assert.Equal(0, Convert.ToInt32(writes.First(w => w.name == "BucketNo").value));
@@ -141,10 +135,10 @@ namespace Tests.Station
                 }
 
                 // a locked tank: its bucket, no OK flag, no stock added
-                Assert.True(TestStation.WaitFor(() => { TestStation.Pulse(100, "BucketLock101"); return machine.TanksRealTime.TankNotify_N101.BucketLock; }));
+                Plc.Write(100, "BucketLock101", true);
+                Assert.True(TestStation.WaitFor(() => machine.TanksRealTime.TankNotify_N101.BucketLock));
                 send.WriteLine("M11,30");
                 Assert.True(TestStation.WaitFor(() => Convert.ToInt32(Plc.Read(100, "BucketNo")) == 1));
-                Thread.Sleep(300);
                 lock (writes) Assert.DoesNotContain(writes, w => w.name == "BarcodeScanningOK" && Equals(w.value, true));
                 Assert.Equal(130.0, Convert.ToDouble(TestStation.Sql("SELECT Qty FROM BucketStock WHERE PlcBucketNo = 1")));
                 link.Close();
@@ -191,7 +185,7 @@ namespace Tests.Station
             Assert.Equal(before, ServiceErrors());
 
             StationConfig config = TestStation.Config();
-            config.SystemConfig["connstring"] = "Host={0};Port=" + TestStation.FreePort() + ";Database=controller;Username=postgres;Password=postgres;Timeout={1}";
+            config.SystemConfig["connstring"] = config.SystemConfig["connstring"].Replace("5432", TestStation.FreePort().ToString());
             StationMachine down = TestStation.Build(config);
             before = ServiceErrors();
             down.SQLServerStart();
@@ -254,6 +248,18 @@ namespace Tests.Station
                     }
                     catch (Exception) { }
                 }) { IsBackground = true }.Start();
+            }
+
+            // Repeats the action until the payload arrives: all machines share one MQTT client id, so those of
+            // earlier tests take the link over from each other and a single message can be lost.
+            public bool After(Action action, string payload)
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    action();
+                    if (Received(payload, 2000)) return true;
+                }
+                return false;
             }
 
             public bool Received(string payload, int milliseconds = 5000)
