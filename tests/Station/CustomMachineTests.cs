@@ -18,12 +18,6 @@ namespace Tests.Station
     /// </summary>
     public class CustomMachineTests
     {
-        // Every machine keeps a pool thread busy for good (its MQTT loop), so the pool is given room for them
-        static CustomMachineTests()
-        {
-            ThreadPool.SetMinThreads(64, 64);
-        }
-
         // Builds a machine for the given lines (A when none) and starts it
         private static StationMachine Start(params string[] lines)
         {

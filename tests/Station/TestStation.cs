@@ -19,6 +19,12 @@ namespace Tests.Station
     {
         public const string ConnectionString = "Host=127.0.0.1;Port=5432;Database=controller;Username=postgres;Password=postgres";
 
+        // Every machine keeps a pool thread busy for good (its MQTT loop), so the pool is given room for them
+        static TestStation()
+        {
+            ThreadPool.SetMinThreads(64, 64);
+        }
+
         public static StationConfig Config()
         {
             StationConfig config = StationConfig.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "station.json"));
