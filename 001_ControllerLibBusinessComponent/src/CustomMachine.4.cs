@@ -70,7 +70,6 @@ namespace ControllerLib.Business.Component
                     {
                         WorkOrderNo = dt.Rows[0]["WorkOrderNo"].ToString(),
                         LineNo = lineNo,
-                        FormulaNo = dt.Rows[0]["FormulaNo"].ToString(),
                         Batch = Convert.ToInt32(dt.Rows[0]["Batch"]),
                         CurrentBatch = 1,
                         FormulaDetailModels = new AsyncObservableCollection<FormulaDetailModel>()
@@ -84,7 +83,7 @@ namespace ControllerLib.Business.Component
                         ScaleType = st,
                         Batch = workOrderModel.TargetBatch,
                         CurrentBatch = 1,
-                        SectionFormulaModels = details.Where(d => d.ScaleType == st).Select(d => new SectionFormulaModel() { Section = d.Section, Batch = workOrderModel.TargetBatch, CurrentBatch = 1 }).ToList()
+                        SectionFormulaModels = details.Where(d => d.ScaleType == st).Select(d => new SectionFormulaModel() { Batch = workOrderModel.TargetBatch, CurrentBatch = 1 }).ToList()
                     }).ToList();
                     // 料段排料：每个料段与其中的秤
                     workOrderModel.SectionDischarges = details.Select(d => d.Section).Distinct().OrderBy(s => s).Select(s => new SectionDischargeModel()
@@ -147,7 +146,6 @@ namespace ControllerLib.Business.Component
                 }
                 CurrentWorkOrder.WorkOrderNo = workOrderModel.WorkOrderNo;
                 CurrentWorkOrder.LineNo = workOrderModel.LineNo;
-                CurrentWorkOrder.FormulaNo = workOrderModel.FormulaNo;
                 CurrentWorkOrder.Batch = workOrderModel.Batch;
                 CurrentWorkOrder.TargetBatch = workOrderModel.TargetBatch;
                 CurrentWorkOrder.CurrentBatch = workOrderModel.CurrentBatch;
@@ -265,52 +263,45 @@ namespace ControllerLib.Business.Component
 
         private void PLCRequestHandshakeA_Call_PLCRequest()
         {
-            try
-            {
-                LineCall(MachineAttribute.Lines[0]);
-                PLCRequestHandshakeA_Call.Response();
-            }
-            catch (Exception ex)
-            {
-                Log.GetIns().WriteErrorLog(ex, Log.LogType.Error);
-            }
+            LineCall(0, PLCRequestHandshakeA_Call);
         }
 
         private void PLCRequestHandshakeB_Call_PLCRequest()
         {
+            LineCall(1, PLCRequestHandshakeB_Call);
+        }
+
+        /// <summary>
+        /// PLC叫料：等待中的工单标记叫料，没有正在生产的工单时开始生产；否则远程排料判断；最后应答PLC
+        /// </summary>
+        private void LineCall(int LineIndex, IPLCRepuestHandshake Handshake)
+        {
             try
             {
-                LineCall(MachineAttribute.Lines[1]);
-                PLCRequestHandshakeB_Call.Response();
+                string LineNo = MachineAttribute.Lines[LineIndex];
+                arrLog = new ArrayList();
+                arrLog.Add($"{LineNo}线叫料");
+                Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.PRODUCE, "Station");
+                WorkOrderModel workOrderModelWait = listWorkOrders.Where(w => w.LineNo == LineNo && w.WorkOrderProductionEnum == WorkOrderProductionEnum.WaitProduction).FirstOrDefault();
+                if (workOrderModelWait != null)
+                {
+                    workOrderModelWait.Call = true;
+                    if (!listWorkOrders.Any(w => w.WorkOrderProductionEnum == WorkOrderProductionEnum.InProduction))
+                    {
+                        workOrderModelWait.WorkOrderProductionEnum = WorkOrderProductionEnum.InProduction;
+                        RefreshCurrentBatchFormula();
+                        WeighRun();
+                    }
+                }
+                else if (ButtonDischargeJudge(LineNo, true, true))
+                {
+                    SectionDischarge(LineNo);
+                }
+                Handshake.Response();
             }
             catch (Exception ex)
             {
                 Log.GetIns().WriteErrorLog(ex, Log.LogType.Error);
-            }
-        }
-
-        /// <summary>
-        /// PLC叫料：等待中的工单标记叫料，没有正在生产的工单时开始生产；否则远程排料判断
-        /// </summary>
-        private void LineCall(string LineNo)
-        {
-            arrLog = new ArrayList();
-            arrLog.Add($"{LineNo}线叫料");
-            Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.PRODUCE, "Station");
-            WorkOrderModel workOrderModelWait = listWorkOrders.Where(w => w.LineNo == LineNo && w.WorkOrderProductionEnum == WorkOrderProductionEnum.WaitProduction).FirstOrDefault();
-            if (workOrderModelWait != null)
-            {
-                workOrderModelWait.Call = true;
-                if (!listWorkOrders.Any(w => w.WorkOrderProductionEnum == WorkOrderProductionEnum.InProduction))
-                {
-                    workOrderModelWait.WorkOrderProductionEnum = WorkOrderProductionEnum.InProduction;
-                    RefreshCurrentBatchFormula();
-                    WeighRun();
-                }
-            }
-            else if (ButtonDischargeJudge(LineNo, true, true))
-            {
-                SectionDischarge(LineNo);
             }
         }
 

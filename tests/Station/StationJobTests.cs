@@ -156,7 +156,7 @@ namespace Tests.Station
         {
             TestStation.Orders();
             StationMachine machine = TestStation.Build();
-            TestStation.Sql("INSERT INTO WorkOrder (WorkOrderNo, MachineID, LineNo, FormulaNo, Batch, State, Sort) VALUES ('WM1', 1, 'A', 'F1', 1, 1, 1)");
+            TestStation.Sql("INSERT INTO WorkOrder (WorkOrderNo, MachineID, LineNo, Batch, State, Sort) VALUES ('WM1', 1, 'A', 1, 1, 1)");
             Assert.DoesNotContain(machine.ScheduleModels, w => w.WorkOrderNo == "WM1");
             using (TcpClient client = new TcpClient())
             {

@@ -69,7 +69,7 @@ namespace Tests.Station
             Sql("DELETE FROM WorkOrder; DELETE FROM FormulaDetail; DELETE FROM WeighingRecord; DELETE FROM BucketStock; DELETE FROM AppConfig");
             foreach (var o in orders)
             {
-                Sql("INSERT INTO WorkOrder (WorkOrderNo, MachineID, LineNo, FormulaNo, Batch, State, Sort) VALUES (@p0, 1, @p1, 'F1', @p2, 1, @p3)", o.no, o.line, o.batch, o.sort);
+                Sql("INSERT INTO WorkOrder (WorkOrderNo, MachineID, LineNo, Batch, State, Sort) VALUES (@p0, 1, @p1, @p2, 1, @p3)", o.no, o.line, o.batch, o.sort);
                 Sql("INSERT INTO FormulaDetail (WorkOrderNo, ScaleType, Section, MaterialNo, TankNo, SetValue) " +
                     "SELECT @p0, s, sec, 'M' || s || sec, 'T' || s || sec, 10 * s + sec FROM generate_series(1, 2) s, generate_series(1, 2) sec", o.no);
             }

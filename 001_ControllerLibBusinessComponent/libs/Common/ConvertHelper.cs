@@ -16,18 +16,15 @@ namespace Common
             List<T> list = new List<T>();
             try
             {
-                if (dt == null) return list;
-                PropertyInfo[] pros = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance);
                 foreach (DataRow row in dt.Rows)
                 {
                     T model = new T();
-                    foreach (PropertyInfo pro in pros)
+                    foreach (PropertyInfo pro in typeof(T).GetProperties())
                     {
-                        if (pro.GetSetMethod() == null || pro.GetIndexParameters().Length > 0) continue;
-                        if (!dt.Columns.Contains(pro.Name)) continue;   //没有此列不赋值
+                        //没有此列或空值不赋值
+                        if (!dt.Columns.Contains(pro.Name) || row[pro.Name] == DBNull.Value) continue;
                         object value = row[pro.Name];
-                        if (value == null || value == DBNull.Value) continue;   //空值保持原值
-                        pro.SetValue(model, ChangeType(value, pro.PropertyType), null);
+                        pro.SetValue(model, pro.PropertyType.IsEnum ? Enum.ToObject(pro.PropertyType, value) : Convert.ChangeType(value, pro.PropertyType, CultureInfo.InvariantCulture), null);
                     }
                     list.Add(model);
                 }
@@ -37,24 +34,6 @@ namespace Common
                 Log.GetIns().WriteErrorLog(ex, Log.LogType.Error);
             }
             return list;
-        }
-
-        private static object ChangeType(object value, Type type)
-        {
-            type = Nullable.GetUnderlyingType(type) ?? type;
-            if (type == typeof(string)) return Convert.ToString(value, CultureInfo.InvariantCulture);
-            if (type.IsEnum)
-            {
-                //枚举：数字或名称
-                if (value is string s) return Enum.Parse(type, s.Trim(), true);
-                return Enum.ToObject(type, Convert.ToInt64(value));
-            }
-            if (type == typeof(bool) && value is string b)
-            {
-                b = b.Trim();
-                return b == "1" || b.Equals("true", StringComparison.OrdinalIgnoreCase);
-            }
-            return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -6,7 +6,6 @@ CREATE TABLE IF NOT EXISTS WorkOrder (
     WorkOrderNo varchar(50) PRIMARY KEY,
     MachineID   int,
     LineNo      varchar(20),
-    FormulaNo   varchar(50),
     Batch       int,
     State       int,
     Sort        int,

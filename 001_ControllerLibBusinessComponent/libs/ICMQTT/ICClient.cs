@@ -22,7 +22,7 @@ namespace ICMQTT
 
         public ICClient(ClientOptions options)
         {
-            this.options = options ?? new ClientOptions();
+            this.options = options;
         }
 
         public void Publish(string topic, string payload, MqttQualityOfServiceLevel qos)
@@ -37,7 +37,7 @@ namespace ICMQTT
                     try
                     {
                         List<byte> body = Str(topic);
-                        body.AddRange(Encoding.UTF8.GetBytes(payload ?? ""));
+                        body.AddRange(Encoding.UTF8.GetBytes(payload));
                         Send(0x30, body);   //PUBLISH QoS 0
                     }
                     catch (Exception ex)
@@ -121,7 +121,7 @@ namespace ICMQTT
         //UTF-8 字符串：两字节长度 + 内容
         private static List<byte> Str(string s)
         {
-            byte[] data = Encoding.UTF8.GetBytes(s ?? "");
+            byte[] data = Encoding.UTF8.GetBytes(s);
             List<byte> list = new List<byte>() { (byte)(data.Length >> 8), (byte)(data.Length & 0xFF) };
             list.AddRange(data);
             return list;

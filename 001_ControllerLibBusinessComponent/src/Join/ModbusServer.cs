@@ -72,7 +72,7 @@ namespace ControllerLib.Business.Join
                     while (ReadAll(stream, header))
                     {
                         int length = (header[4] << 8) | header[5];     //单元号 + PDU
-                        if (length < 2 || length > 254) break;
+                        if (length < 2) break;
                         byte[] pdu = new byte[length - 1];
                         if (!ReadAll(stream, pdu)) break;
                         byte[] response;

@@ -5,7 +5,6 @@ namespace ControllerLib.Business.Model
     /// </summary>
     public class BucketStockModel
     {
-        public int MachineID { get; set; }
         public int ChannelType { get; set; }
         public int PlcBucketNo { get; set; }
         public string MaterialNo { get; set; }

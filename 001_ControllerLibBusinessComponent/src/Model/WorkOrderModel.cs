@@ -11,7 +11,6 @@ namespace ControllerLib.Business.Model
     {
         public string WorkOrderNo { get; set; }                 //工单号
         public string LineNo { get; set; }                      //线号
-        public string FormulaNo { get; set; }                   //配方号
         public int Batch { get; set; }                          //工单批次
         public int TargetBatch { get; set; }                    //目标批次
         public int CurrentBatch { get; set; }                   //当前批次
@@ -28,7 +27,6 @@ namespace ControllerLib.Business.Model
         {
             WorkOrderNo = "";
             LineNo = "";
-            FormulaNo = "";
             Batch = 0;
             TargetBatch = 0;
             CurrentBatch = 0;
@@ -65,7 +63,6 @@ namespace ControllerLib.Business.Model
     /// </summary>
     public class SectionFormulaModel
     {
-        public int Section { get; set; }
         public int Batch { get; set; }
         public int CurrentBatch { get; set; }
         public SectionProductionEnum SectionProductionEnum { get; set; }

@@ -28,7 +28,6 @@ namespace ControllerLib.Business.Scales
         public event ScaleEventHandler OnBucketStockChangeComplete; //桶库存变化
 
         protected WorkOrderModel CurrentWorkOrder;
-        protected Dictionary<string, string> systemConfig;
         protected Server OpcServer;
         private IOpcuaSession ScaleSession;
         private IOpcuaSubscription StatusSubscription;
@@ -40,7 +39,6 @@ namespace ControllerLib.Business.Scales
             try
             {
                 this.CurrentWorkOrder = CurrentWorkOrder;
-                this.systemConfig = systemConfig;
                 this.ScaleProperty = ScaleProperty;
                 this.OpcServer = OpcServer;
                 if (OpcServer.CommType == TCType.OpcCOM)
