@@ -186,9 +186,11 @@ namespace ControllerLib.Business.Component
                         {
                             // Scales of type None are skipped, and the section formulas copy Batch
                             // and CurrentBatch from their scale formula, so the scale formula
-                            // values must already hold the new batch by this point.
+                            // takes the order's new batch first.
                             foreach (ScaleFormulaModel scaleFormulaModel in workOrderModel.ScaleFormulaModels.Where(st => st.ScaleType != ScaleTypeEnum.None))
                             {
+                                scaleFormulaModel.CurrentBatch = workOrderModel.CurrentBatch;
+                                scaleFormulaModel.Batch = workOrderModel.TargetBatch;
                                 if (scaleFormulaModel.SectionFormulaModels != null)
                                 {
                                     foreach (SectionFormulaModel sectionFormulaModel in scaleFormulaModel.SectionFormulaModels)

@@ -30,7 +30,7 @@ namespace ControllerLib.Business.Component
         /// <summary>
         /// Probes the remote database endpoint named by "RemoteDBIP" (expected as "host:port") and
         /// mirrors the result into the alarm group, but only when it differs from the cached
-        /// connection state. Any failure, including a malformed setting, is swallowed.
+        /// connection state. A failure is logged.
         /// </summary>
         private void TestDBConn()
         {
@@ -38,11 +38,10 @@ namespace ControllerLib.Business.Component
             {
                 if (systemConfig.ContainsKey("RemoteDBIP"))
                 {
-                    // A value without a colon yields a single element, so arr[1] throws and the
-                    // whole check is skipped silently by the catch below.
+                    // A value without a colon takes port 80, as an empty port does.
                     string[] arr = systemConfig["RemoteDBIP"].ToString().Split(':');
                     string strIP = string.IsNullOrEmpty(arr[0]) ? "127.0.0.1" : arr[0];
-                    string strPort = string.IsNullOrEmpty(arr[1]) ? "80" : arr[1];
+                    string strPort = arr.Length < 2 || string.IsNullOrEmpty(arr[1]) ? "80" : arr[1];
                     // The result of TestConnection is negated before being stored, so
                     // DatabaseConnectionOK holds the inverse of what TestConnection returns. The
                     // timeout argument is 500.
@@ -59,8 +58,9 @@ namespace ControllerLib.Business.Component
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.GetIns().WriteErrorLog(ex, Log.LogType.Error);
             }
         }
 
@@ -327,7 +327,7 @@ namespace ControllerLib.Business.Component
         {
             try
             {
-                arrLog = new ArrayList();
+                ArrayList arrLog = new ArrayList();
                 arrLog.Add("扫描旗标倒计时开始 Scan");
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Debug, bsLogName);
                 // Stop followed by Start restarts the countdown from its full interval, so a
@@ -349,7 +349,7 @@ namespace ControllerLib.Business.Component
                 // of repeating.
                 ScanBarcodeOKTimer.Close();
                 ScanBarcodeOKTimer.Stop();
-                arrLog = new ArrayList();
+                ArrayList arrLog = new ArrayList();
                 arrLog.Add("扫描旗标倒计时结束 Scan 复位==================================");
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Debug, bsLogName);
                 Dictionary<string, int> dicValue = new Dictionary<string, int>();
@@ -365,7 +365,7 @@ namespace ControllerLib.Business.Component
         {
             try
             {
-                arrLog = new ArrayList();
+                ArrayList arrLog = new ArrayList();
                 arrLog.Add("扫描桶号倒计时开始 Bucket");
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Debug, bsLogName);
                 BucketNOTimer.Close();
@@ -383,7 +383,7 @@ namespace ControllerLib.Business.Component
             {
                 BucketNOTimer.Close();
                 BucketNOTimer.Stop();
-                arrLog = new ArrayList();
+                ArrayList arrLog = new ArrayList();
                 arrLog.Add("扫描桶号倒计时结束 Bucket 复位==================================");
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Debug, bsLogName);
                 Dictionary<string, int> dicValue = new Dictionary<string, int>();
@@ -453,9 +453,9 @@ namespace ControllerLib.Business.Component
                         string msg = "";
                         int writeValue = 0;
                         // Handle codes: 1 means the bucket is being reset to 0, 2 means the scan
-                        // flag is being reset, 3 means a bucket number alone is being written, and
-                        // bucket+10 means flag and bucket are written together. For example,
-                        // bucket 5 gives 15. The completion handler depends on this mapping.
+                        // flag is being reset, -bucket means a bucket number alone is being
+                        // written, and bucket+10 means flag and bucket are written together. For
+                        // example, bucket 5 gives 15. The completion handler depends on this mapping.
                         if (dicValue.Count > 1)
                         {
                             msg = "Scan Bucket";
@@ -473,7 +473,7 @@ namespace ControllerLib.Business.Component
                             if (dicValue["BucketNo"] > 0)
                             {
                                 msg = "Bucket：" + dicValue["BucketNo"];
-                                writeValue = 3;
+                                writeValue = -dicValue["BucketNo"];
                             }
                             else
                             {
@@ -486,7 +486,7 @@ namespace ControllerLib.Business.Component
                             msg = "Scan";
                             writeValue = 2;
                         }
-                        arrLog = new ArrayList();
+                        ArrayList arrLog = new ArrayList();
                         arrLog.Add(string.Format("开始写入扫描旗标{0}", msg));
                         Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Debug, bsLogName);
                         // Cleared before the write and set back on completion or exception, so it
@@ -513,8 +513,8 @@ namespace ControllerLib.Business.Component
         }
         /// <summary>
         /// On success, a combined write or a bucket-only write starts the reset countdowns. On
-        /// failure, the same write is issued again: codes 1 and 2 repeat their reset, and anything
-        /// else is rebuilt as flag=1 and bucket=code-10.
+        /// failure, the same write is issued again: codes 1 and 2 repeat their reset, a negative
+        /// code is rebuilt as bucket=-code, and anything else as flag=1 and bucket=code-10.
         /// </summary>
         private void OpcGroupBarcodeScanning_AsyncWriteComplete(Item[] ItemValues, object requestHandle)
         {
@@ -527,7 +527,7 @@ namespace ControllerLib.Business.Component
                 // treated as a failure and retried.
                 if (ItemValues != null && ItemValues.Where(v => !v.ResultID).Count() == 0)
                 {
-                    arrLog = new ArrayList();
+                    ArrayList arrLog = new ArrayList();
                     arrLog.Add("写入扫描旗标成功");
                     Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Debug, bsLogName);
                     if (writeFlag == 1)
@@ -542,7 +542,7 @@ namespace ControllerLib.Business.Component
                         arrLog.Add("扫描完成旗标复位成功 Scan");
                         Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Debug, bsLogName);
                     }
-                    else if (writeFlag == 3)
+                    else if (writeFlag < 0)
                     {
                         arrLog = new ArrayList();
                         arrLog.Add("桶号写入成功");
@@ -560,7 +560,7 @@ namespace ControllerLib.Business.Component
                 }
                 else
                 {
-                    arrLog = new ArrayList();
+                    ArrayList arrLog = new ArrayList();
                     arrLog.Add("写入扫描旗标失败");
                     Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Debug, bsLogName);
                     if (writeFlag == 1)
@@ -573,6 +573,12 @@ namespace ControllerLib.Business.Component
                     {
                         Dictionary<string, int> dicValue = new Dictionary<string, int>();
                         dicValue.Add("BarcodeScanningOK", 0);
+                        BarcodeCodeScanningWrite(dicValue);
+                    }
+                    else if (writeFlag < 0)
+                    {
+                        Dictionary<string, int> dicValue = new Dictionary<string, int>();
+                        dicValue.Add("BucketNo", -writeFlag);
                         BarcodeCodeScanningWrite(dicValue);
                     }
                     else
@@ -670,7 +676,7 @@ namespace ControllerLib.Business.Component
                     dicValue.Add("BarcodeScanningOK", 1);
                 }
                 dicValue.Add("BucketNo", BucketNO);
-                arrLog = new ArrayList();
+                ArrayList arrLog = new ArrayList();
                 arrLog.Add(string.Format(" 扫描完成写入旗标和桶号{0},扫描完成旗标{1}============================================================", BucketNO, ScanOK));
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Debug, bsLogName);
                 BarcodeCodeScanningWrite(dicValue);
@@ -802,8 +808,7 @@ namespace ControllerLib.Business.Component
 
         /// <summary>
         /// Restarts the local SQL Express service only when the database time query returns false.
-        /// Stop does not wait, so if the service is still stopping after Refresh, Start is skipped
-        /// until the next call.
+        /// Stop is waited for, so Start follows once the service has stopped.
         /// </summary>
         public void SQLServerStart()
         {
@@ -816,6 +821,7 @@ namespace ControllerLib.Business.Component
                     if (Service.Status != ServiceControllerStatus.Stopped)
                     {
                         Service.Stop();
+                        Service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                     }
                     Service.Refresh();
                     if (Service.Status == ServiceControllerStatus.Stopped)

@@ -569,7 +569,7 @@ namespace ControllerLib.Business.Component
         {
             try
             {
-                arrLog = new ArrayList();
+                ArrayList arrLog = new ArrayList();
                 arrLog.Add(ItemValues != null && ItemValues.All(v => v.ResultID) ? $"写入{GroupName}成功" : $"写入{GroupName}失败");
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Debug, "Station");
             }

@@ -125,9 +125,8 @@ namespace ControllerLib.Business.Component
         /// </summary>
         public event ManualWinEventArgs ManualWinShow;
         /// <summary>
-        /// Builds the whole station in one pass. Any exception is only logged, so the object can be
-        /// left half-built: later steps (database objects, sessions, Modbus, MQTT, local DB) are
-        /// skipped while earlier fields stay set.
+        /// Builds the whole station in one pass. An exception is logged and thrown on, so no
+        /// half-built station reaches the caller.
         /// </summary>
         public CustomMachine(Dictionary<string, string> systemConfig, List<Server> OpcServers, Dictionary<int, Dictionary<string, string>> AlarmLanguage, Dictionary<string, Hashtable> LanguageDic)
         {
@@ -319,6 +318,7 @@ namespace ControllerLib.Business.Component
             catch (Exception eIni)
             {
                 Common.Log.GetIns().WriteErrorLog(eIni, Common.Log.LogType.Error);
+                throw;
             }
         }
 

@@ -240,11 +240,11 @@ namespace MenuRole.Forms
                 menuModel.RoleNo = txtRoleNo.Text;
                 if (actType == "add")  // 添加
                 {
-                    CreateChildXml(menuModel); 
+                    if (!CreateChildXml(menuModel)) return;
                 }
                 else  // 更新
                 {
-                    UpdateChildXml(menuModel);
+                    if (!UpdateChildXml(menuModel)) return;
                 }
                 // Setting DialogResult closes the modal dialog and tells the caller to reload.
                 this.DialogResult = DialogResult.OK;
@@ -451,7 +451,7 @@ namespace MenuRole.Forms
         }
 
         // 添加节点
-        void CreateChildXml(MenuParamModel menuModel)
+        bool CreateChildXml(MenuParamModel menuModel)
         {
             try
             {
@@ -477,11 +477,13 @@ namespace MenuRole.Forms
                     CreateNodeChild(xmlDocument, menuModel, xe);
                 }
                 xmlDocument.Save(MenuCommon.xmlFilePathMenu);
+                return true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
                 Log.GetIns().WriteErrorLog(ex, errorLogType);
+                return false;
             }
         }
 
@@ -510,7 +512,7 @@ namespace MenuRole.Forms
         }
         
         // 更新节点内容
-        void UpdateChildXml(MenuParamModel menuModel)
+        bool UpdateChildXml(MenuParamModel menuModel)
         {
             try
             {
@@ -540,11 +542,13 @@ namespace MenuRole.Forms
                     }
                 }
                 xmlDoc.Save(MenuCommon.xmlFilePathMenu);
+                return true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
                 Log.GetIns().WriteErrorLog(ex, errorLogType);
+                return false;
             }
         }
         

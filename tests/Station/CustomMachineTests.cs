@@ -212,6 +212,20 @@ namespace Tests.Station
         }
 
         [Fact]
+        public void NextBatchOnTwoLinesReachesTheSectionFormulas()
+        {
+            TestStation.Orders(("WA", "A", 2, 1));
+            StationMachine machine = Start("A", "B");
+            WorkOrderModel a = machine.Orders[0];
+
+            Section();
+            Section();
+
+            Assert.Equal(2, a.CurrentBatch);
+            Assert.All(a.ScaleFormulaModels.SelectMany(f => f.SectionFormulaModels), f => Assert.Equal(2, f.CurrentBatch));
+        }
+
+        [Fact]
         public void LightsFollowMeteringAndDischarging()
         {
             TestStation.Orders(("W1", "A", 1, 1));

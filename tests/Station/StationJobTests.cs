@@ -134,11 +134,13 @@ namespace Tests.Station
                     writes.Clear();
                 }
 
-                // a locked tank: its bucket, no OK flag, no stock added
+                // a locked tank: its bucket, no OK flag, no stock added; a refused write of the bucket alone is retried as it was
                 Plc.Write(100, "BucketLock101", true);
                 Assert.True(TestStation.WaitFor(() => machine.TanksRealTime.TankNotify_N101.BucketLock));
+                Plc.RefuseWrites = 1;
                 send.WriteLine("M11,30");
                 Assert.True(TestStation.WaitFor(() => Convert.ToInt32(Plc.Read(100, "BucketNo")) == 1));
+                Assert.Equal(0, Plc.RefuseWrites);
                 lock (writes) Assert.DoesNotContain(writes, w => w.name == "BarcodeScanningOK" && Equals(w.value, true));
                 Assert.Equal(130.0, Convert.ToDouble(TestStation.Sql("SELECT Qty FROM BucketStock WHERE PlcBucketNo = 1")));
                 link.Close();
