@@ -23,7 +23,7 @@ namespace Tests.Station
         [Fact]
         public void AlarmsArePublishedInTheLanguageSet()
         {
-            StationConfig config = TestStation.Config();
+            StationConfig config = TestStation.Config(broker: true);
             StationMachine machine = TestStation.Build(config);
             using (MqttSubscriber mqtt = new MqttSubscriber(MQTTSetting.SubTopic))
             {
@@ -43,7 +43,7 @@ namespace Tests.Station
         public void RunStateAndHostScaleArePublishedEverySecond()
         {
             TestStation.Orders(("WJ1", "A", 2, 1));
-            StationMachine machine = TestStation.Build();
+            StationMachine machine = TestStation.Build(TestStation.Config(broker: true));
             machine.SystemStart();
             Assert.True(TestStation.WaitFor(() => "M11".Equals(Plc.Read(1, "MaterialNo"))));
             Plc.Write(1, "ScaleValue", 12.5);
@@ -252,8 +252,8 @@ namespace Tests.Station
                 }) { IsBackground = true }.Start();
             }
 
-            // Repeats the action until the payload arrives: all machines share one MQTT client id, so those of
-            // earlier tests take the link over from each other and a single message can be lost.
+            // Repeats the action until the payload arrives: the machines of the MQTT tests share one MQTT client id,
+            // so they take the link over from each other and a single message can be lost.
             public bool After(Action action, string payload)
             {
                 for (int i = 0; i < 3; i++)

@@ -25,11 +25,14 @@ namespace Tests.Station
             ThreadPool.SetMinThreads(64, 64);
         }
 
-        public static StationConfig Config()
+        public static StationConfig Config(bool broker = false)
         {
             StationConfig config = StationConfig.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "station.json"));
             // every machine gets its own scanner port, so scanners of earlier machines stay apart
             config.SystemConfig["BarcodeScanner"] = "127.0.0.1:" + FreePort();
+            // all machines share one MQTT client id and take the broker's link over from each other, so only those of
+            // the MQTT tests reach the broker
+            if (!broker) config.MQTTSetting["port"] = SinkPort;
             return config;
         }
 
@@ -38,6 +41,34 @@ namespace Tests.Station
             Plc.Reset();
             MachineAttribute.SystemButtonRun = SRunEnum.Reset;
             return (config ?? Config()).CreateMachine();
+        }
+
+        // A broker that answers every MQTT CONNECT and drops what it is sent
+        private static readonly int SinkPort = StartSink();
+
+        private static int StartSink()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    new Thread(() =>
+                    {
+                        try
+                        {
+                            NetworkStream stream = client.GetStream();
+                            stream.Write(new byte[] { 0x20, 2, 0, 0 }, 0, 4);
+                            byte[] buffer = new byte[4096];
+                            while (stream.Read(buffer, 0, buffer.Length) > 0) { }
+                        }
+                        catch (Exception) { }
+                    }) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         public static int FreePort()
