@@ -39,22 +39,20 @@ namespace ControllerLib.Business.Component
                 if (systemConfig.ContainsKey("RemoteDBIP"))
                 {
                     // A value without a colon takes port 80, as an empty port does.
-                    string[] arr = systemConfig["RemoteDBIP"].ToString().Split(':');
+                    string[] arr = systemConfig["RemoteDBIP"].Split(':');
                     string strIP = string.IsNullOrEmpty(arr[0]) ? "127.0.0.1" : arr[0];
                     string strPort = arr.Length < 2 || string.IsNullOrEmpty(arr[1]) ? "80" : arr[1];
-                    // The result of TestConnection is negated before being stored, so
-                    // DatabaseConnectionOK holds the inverse of what TestConnection returns. The
-                    // timeout argument is 500.
-                    bool DatabaseConnectionOK = !CommonFunction.TestConnection(strIP, int.Parse(strPort), 500);
+                    // True when the endpoint does not answer within 500 ms.
+                    bool DatabaseConnectionLost = !CommonFunction.TestConnection(strIP, int.Parse(strPort), 500);
                     // Writes happen only on a state change, which keeps the controller from being
                     // written to every cycle.
-                    if (SystemState.RemoteDatabaseConnection != DatabaseConnectionOK)
+                    if (SystemState.RemoteDatabaseConnection != DatabaseConnectionLost)
                     {
                         // Every item in the alarm group receives the same boolean before the whole
                         // group is written in one call.
-                        ZJGroupAlarm.Items.ForEach(v => v.Value = DatabaseConnectionOK);
+                        ZJGroupAlarm.Items.ForEach(v => v.Value = DatabaseConnectionLost);
                         ZJGroupAlarm.AsyncWrite(ZJGroupAlarm.Items.ToArray(), 0);
-                        SystemState.RemoteDatabaseConnection = DatabaseConnectionOK;
+                        SystemState.RemoteDatabaseConnection = DatabaseConnectionLost;
                     }
                 }
             }
@@ -129,19 +127,17 @@ namespace ControllerLib.Business.Component
                                 {
                                     if (HostScales.Count() > 1 && !HostScales[1].ScaleProperty.PORL) channelNo = 3;
                                 }
-                                Type type1 = TanksRealTime.GetType();
                                 // The property name is built from the channel digit and a
                                 // two-digit bucket number, for example channel 3 with bucket 7
                                 // gives "TankNotify_N307". Rows without a matching property are
                                 // skipped.
                                 string tankName = string.Format("TankNotify_N{0:0}{1:00}", channelNo, Convert.ToInt32(row["PlcBucketNo"].ToString()));
-                                PropertyInfo pro1 = type1.GetProperties().FirstOrDefault(x => x.Name == tankName);
-                                if (pro1 != null)
+                                PropertyInfo property = TanksRealTime.GetType().GetProperties().FirstOrDefault(x => x.Name == tankName);
+                                if (property != null)
                                 {
-                                    if (pro1.PropertyType.Name == nameof(TankNotify))
+                                    if (property.PropertyType.Name == nameof(TankNotify))
                                     {
-                                        object nv = pro1.GetValue(TanksRealTime, null);
-                                        TankNotify model = (TankNotify)nv;
+                                        TankNotify model = (TankNotify)property.GetValue(TanksRealTime, null);
                                         model.BucketStock = double.Parse(row["Qty"].ToString()).ToString();
                                         // A bucket counts as low when its quantity is strictly
                                         // below BucketLowGaugeValue. With the default of 50, a
@@ -192,21 +188,21 @@ namespace ControllerLib.Business.Component
                         {
                             if (MachineOpcServer != null)
                             {
-                                Opc.Ua.Reference.Client.Device.Group group = MachineOpcServer.Groups.Where(n => n.Name == "ProofingBucketsSignal")
+                                Group group = MachineOpcServer.Groups.Where(n => n.Name == "ProofingBucketsSignal")
                                 .FirstOrDefault();
                                 if (group != null)
                                 {
                                     if (group.Items != null)
                                     {
 
-                                        if(MachineOpcServer.CommType == Opc.Ua.Reference.Client.Device.TCType.OpcCOM)
+                                        if(MachineOpcServer.CommType == TCType.OpcCOM)
                                         {
-                                            ISubGroupBSMaterialBuckets = new ZJSubscription(MachineOpcuaSession, group.Items,
+                                            MaterialBucketsSubscription = new ZJSubscription(MachineOpcuaSession, group.Items,
                                             "ProofingBucketsSignal", ProofingBucketsSignalDataChangeEventHandler);
                                         }
                                         else
                                         {
-                                            ISubGroupBSMaterialBuckets = new OpcuaSubscription(MachineOpcuaSession, group.Items,
+                                            MaterialBucketsSubscription = new OpcuaSubscription(MachineOpcuaSession, group.Items,
                                             "ProofingBucketsSignal", ProofingBucketsSignalDataChangeEventHandler);
                                         }
                                          
@@ -249,7 +245,7 @@ namespace ControllerLib.Business.Component
                     {
                         if (item.ResultID && item.StatusCode.ToLower() == "good")
                         {
-                            TankNotify TankObj = OnS_GetTankRealTime(Convert.ToInt32(item.ClientHandle));
+                            TankNotify TankObj = GetTankRealTime(Convert.ToInt32(item.ClientHandle));
                             if (TankObj != null)
                             {
                                 // This cast assumes the item value is boxed as a bool. Any other
@@ -272,19 +268,17 @@ namespace ControllerLib.Business.Component
         /// null when there is no such property, when the property has a different type, or when
         /// reflection fails.
         /// </summary>
-        protected TankNotify OnS_GetTankRealTime(int Index)
+        protected TankNotify GetTankRealTime(int Index)
         {
             TankNotify tankModel = null;
             try
             {
-                Type type1 = TanksRealTime.GetType();
-                PropertyInfo pro1 = type1.GetProperties().FirstOrDefault(x => x.Name == string.Format("TankNotify_N{0}", Index));
-                if (pro1 != null)
+                PropertyInfo property = TanksRealTime.GetType().GetProperties().FirstOrDefault(x => x.Name == string.Format("TankNotify_N{0}", Index));
+                if (property != null)
                 {
-                    if (pro1.PropertyType.Name == nameof(TankNotify))
+                    if (property.PropertyType.Name == nameof(TankNotify))
                     {
-                        object nv = pro1.GetValue(TanksRealTime, null);
-                        tankModel = (TankNotify)nv;
+                        tankModel = (TankNotify)property.GetValue(TanksRealTime, null);
                     }
                 }
 
@@ -304,7 +298,7 @@ namespace ControllerLib.Business.Component
         {
             try
             {
-                Opc.Ua.Reference.Client.Device.Group group = MachineOpcServer.Groups.Where(n => n.Name == "ScanBarcodeProofing")
+                Group group = MachineOpcServer.Groups.Where(n => n.Name == "ScanBarcodeProofing")
                 .FirstOrDefault();
                 OpcGroupBarcodeScanning = MachineOpcuaSession.CreateGroup(group);
                 OpcGroupBarcodeScanning.AsyncWriteComplete += OpcGroupBarcodeScanning_AsyncWriteComplete;
@@ -410,14 +404,13 @@ namespace ControllerLib.Business.Component
                 {
                     try
                     {
-                        Opc.Ua.Reference.Client.Device.Item[] items = new Opc.Ua.Reference.Client.Device.Item[dicValue.Count];
+                        Item[] items = new Item[dicValue.Count];
                         for (int i = 0; i < dicValue.Keys.Count; i++)
                         {
-                            foreach (Opc.Ua.Reference.Client.Device.Item item in OpcGroupBarcodeScanning.Items)
+                            foreach (Item item in OpcGroupBarcodeScanning.Items)
                             {
-                                if (dicValue.Keys.ElementAt(i) == item.Name.ToString())
+                                if (dicValue.Keys.ElementAt(i) == item.Name)
                                 {
-                                    items[i] = new Opc.Ua.Reference.Client.Device.Item();
                                     items[i] = item;
 
                                     if (dicValue.Keys.ElementAt(i) == "BarcodeScanningOK")
@@ -650,8 +643,7 @@ namespace ControllerLib.Business.Component
                 bool ScanOK = true;
                 if (obj != null)
                 {
-                    bool result = true;
-                    result = bool.TryParse(obj.ToString(), out ScanOK);
+                    bool.TryParse(obj.ToString(), out ScanOK);
                 }
                 ArrayList arrLog = new ArrayList();
                 arrLog.Add(string.Format("机台1->桶号{0},扫描完成信号{1}", BucketNO, ScanOK));
@@ -688,7 +680,7 @@ namespace ControllerLib.Business.Component
         }
 
 
-        private void icmqttSystem_Connected()
+        private void icmqttRealTime_Connected()
         {
             try
             {
@@ -702,7 +694,7 @@ namespace ControllerLib.Business.Component
             }
         }
 
-        private void icmqttSystem_Disconnected()
+        private void icmqttRealTime_Disconnected()
         {
             try
             {

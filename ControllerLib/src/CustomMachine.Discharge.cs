@@ -419,15 +419,13 @@ namespace ControllerLib.Business.Component
         /// <returns></returns>
         private bool MeteringJudge()
         {
-            bool f = false;
             try
             {
                 if (HostScales != null)
                 {
                     // Reports metering in progress when any host scale has at least one conduit
                     // state set to true.
-                    int i = HostScales.Count(se => se.ConduitStateValues.Any(v => v.Value));
-                    if (i > 0)
+                    if (HostScales.Count(se => se.ConduitStateValues.Any(v => v.Value)) > 0)
                     {
                         return true;
                     }
@@ -435,7 +433,7 @@ namespace ControllerLib.Business.Component
                     return false;
 
                 }
-                return f;
+                return false;
             }
             catch (Exception e)
             {
@@ -490,15 +488,15 @@ namespace ControllerLib.Business.Component
                 WorkOrderModel workOrderModel = listWorkOrders.Where(wps => wps.WorkOrderProductionEnum == WorkOrderProductionEnum.InProduction).FirstOrDefault();
                 if (workOrderModel != null && workOrderModel.ScaleFormulaModels != null)
                 {
-                    // Only scales whose type value is above zero are restarted; the numbers are
-                    // taken from the in-production order so that each scale's formula shows the
-                    // order's batch and target.
-                    foreach (var ItemScaleFormula in workOrderModel.ScaleFormulaModels.Where(s => (int)s.ScaleType > 0))
+                    // Only scales of a type above None are restarted; the numbers are taken from
+                    // the in-production order so that each scale's formula shows the order's batch
+                    // and target.
+                    foreach (var scaleFormulaModel in workOrderModel.ScaleFormulaModels.Where(s => s.ScaleType > ScaleTypeEnum.None))
                     {
-                        ItemScaleFormula.CurrentBatch = workOrderModel.CurrentBatch;
-                        ItemScaleFormula.Batch = workOrderModel.TargetBatch;
+                        scaleFormulaModel.CurrentBatch = workOrderModel.CurrentBatch;
+                        scaleFormulaModel.Batch = workOrderModel.TargetBatch;
 
-                        ScaleEx scaleEx = HostScales.Where(sp => sp.ScaleProperty.ScaleType == ItemScaleFormula.ScaleType).FirstOrDefault();
+                        ScaleEx scaleEx = HostScales.Where(sp => sp.ScaleProperty.ScaleType == scaleFormulaModel.ScaleType).FirstOrDefault();
                         if (scaleEx != null)
                         {
                             // A scale type with no matching host scale is skipped without an

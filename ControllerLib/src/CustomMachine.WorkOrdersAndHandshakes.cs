@@ -235,7 +235,7 @@ namespace ControllerLib.Business.Component
 
         #region 叫料与排料
 
-        private void InitLoadHandshakeACALL()
+        private void InitLoadHandshakeA_Call()
         {
             try
             {

@@ -38,7 +38,7 @@ namespace ControllerLib.Business.Component
         /// </summary>
         private IOpcuaSubscription[] OpcuaAlarmScalesSubscription;
 
-        private IOpcuaSubscription ISubGroupBSMaterialBuckets;              //桶订阅器
+        private IOpcuaSubscription MaterialBucketsSubscription;             //桶订阅器
         private Server MachineOpcServer;                    //设备属性
         public IPLCRepuestHandshake PLCRequestHandshakeA_Call;              //PLC请求A料
         public IPLCRepuestHandshake PLCRequestHandshakeB_Call;              //PLC请求B料
@@ -91,9 +91,9 @@ namespace ControllerLib.Business.Component
         /// </summary>
         DateTime DischargeNextTime = System.DateTime.Now;                       //下一桶出料开始时间
         /// <summary>
-        /// Keyed per order, with values 0 to 3 as listed.
+        /// Holds the run state published as "MRS".
         /// </summary>
-        Dictionary<string, int> dicRunState = new Dictionary<string, int>();    //当前工单运行状态//0表示未配置//1标识已经配置//2表示正在运行//3工单完成
+        Dictionary<string, int> dicRunState = new Dictionary<string, int>();    //系统运行状态
 
         Dictionary<string, string> dicSetValue = new Dictionary<string, string>();//存放称量工单的设定值
         /// <summary>
@@ -154,10 +154,10 @@ namespace ControllerLib.Business.Component
 
                 //加载设备配置
                 MachineOpcServer = OpcServers.Where(nn => nn.CommType == MachineAttribute.CommType && nn.Num == 100).FirstOrDefault(); //主机设备的OPC设备模型
-                // CommType 0 selects the ZJ implementation, anything else the standard OPC UA
+                // CommType OpcCOM selects the ZJ implementation, anything else the standard OPC UA
                 // client. The same test picks the session type and the handshake classes below, so
                 // all three choices must stay in step.
-                if (MachineOpcServer.CommType == 0)
+                if (MachineOpcServer.CommType == TCType.OpcCOM)
                 {
                     OpcuaConfig = new ZJConfig(MachineOpcServer);
                 }
@@ -246,7 +246,7 @@ namespace ControllerLib.Business.Component
                 }
 
                 //创建OPC主机会话
-                if (MachineOpcServer.CommType == 0)
+                if (MachineOpcServer.CommType == TCType.OpcCOM)
                 {
                     MachineOpcuaSession = new ZJSession(OpcuaConfig, MachineOpcServer);
                     // The handler is attached before Create so a completion raised during Create
@@ -308,9 +308,9 @@ namespace ControllerLib.Business.Component
                 });
                 // Connection events are attached after the client is built and before the send
                 // thread starts.
-                icmqttRealTime.Disconnected += icmqttSystem_Disconnected;
-                icmqttRealTime.Connected += icmqttSystem_Connected;
-                SendThread();//启动websocket通讯线程
+                icmqttRealTime.Disconnected += icmqttRealTime_Disconnected;
+                icmqttRealTime.Connected += icmqttRealTime_Connected;
+                SendThread();//启动MQTT通讯线程
                 #region 启动localDB 服务
                 SQLServerStart();
                 #endregion
@@ -384,10 +384,10 @@ namespace ControllerLib.Business.Component
                 // call groups are loaded.
                 RunningHandshakeValue = new HandshakeValue();               //设备运行时的握手信号
                 RunningHandshakeValue.ValueChange += RunningHandshakeValue_ValueChange;//运行握手信号监听
-                InitLoadHandshakeACALL();                                   //加载A料组
+                InitLoadHandshakeA_Call();                                  //加载A料组
                 InitLoadHandshakeB_Call();                                  //加载B料组
                 //创建PC软件握手信号组
-                if (MachineOpcServer.CommType == 0)
+                if (MachineOpcServer.CommType == TCType.OpcCOM)
                 {
                     // Groups are looked up by exact name. The server config must contain Restart,
                     // Stop, A_DischargeComplete and B_DischargeComplete.
@@ -418,20 +418,20 @@ namespace ControllerLib.Business.Component
                 this.OpcGroupPause = this.MachineOpcuaSession.CreateGroup(itemPause, "Pause");
                 this.OpcGroupPause.AsyncWriteComplete += OpcGroupPause_AsyncWriteComplete;
                 //就绪组
-                var _itemReady = MachineOpcServer.Groups.Where(g => g.Name == "Ready").FirstOrDefault().Items;//就绪组
-                this.OpcGroupReady = this.MachineOpcuaSession.CreateGroup(_itemReady, "Ready");
+                var itemReady = MachineOpcServer.Groups.Where(g => g.Name == "Ready").FirstOrDefault().Items;//就绪组
+                this.OpcGroupReady = this.MachineOpcuaSession.CreateGroup(itemReady, "Ready");
                 this.OpcGroupReady.AsyncWriteComplete += OpcGroupReady_AsyncWriteComplete;
                 //自动组
-                var _itemAM = MachineOpcServer.Groups.Where(g => g.Name == "AM").FirstOrDefault().Items;//自动组
-                this.OpcGroupAM = this.MachineOpcuaSession.CreateGroup(_itemAM, "AM");
+                var itemAM = MachineOpcServer.Groups.Where(g => g.Name == "AM").FirstOrDefault().Items;//自动组
+                this.OpcGroupAM = this.MachineOpcuaSession.CreateGroup(itemAM, "AM");
                 this.OpcGroupAM.AsyncWriteComplete += OpcGroupAM_AsyncWriteComplete;
                 //灯光组
-                var _itemLight = MachineOpcServer.Groups.Where(g => g.Name == "Light").FirstOrDefault().Items;//灯光组
-                this.OpcGroupLight = this.MachineOpcuaSession.CreateGroup(_itemLight, "Light");
+                var itemLight = MachineOpcServer.Groups.Where(g => g.Name == "Light").FirstOrDefault().Items;//灯光组
+                this.OpcGroupLight = this.MachineOpcuaSession.CreateGroup(itemLight, "Light");
                 this.OpcGroupLight.AsyncWriteComplete += OpcGroupLight_AsyncWriteComplete;
                 //复位组
-                var _itemReset = MachineOpcServer.Groups.Where(g => g.Name == "Reset").FirstOrDefault().Items;//复位组
-                this.OpcGroupReset = this.MachineOpcuaSession.CreateGroup(_itemReset, "Reset");
+                var itemReset = MachineOpcServer.Groups.Where(g => g.Name == "Reset").FirstOrDefault().Items;//复位组
+                this.OpcGroupReset = this.MachineOpcuaSession.CreateGroup(itemReset, "Reset");
                 this.OpcGroupReset.AsyncWriteComplete += OpcGroupReset_AsyncWriteComplete;
                 //初始化握手信号订阅组
                 InitHandshakeSubscription();
