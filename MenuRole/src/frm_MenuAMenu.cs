@@ -11,7 +11,7 @@ namespace MenuRole.Forms
 {
     public class frm_MenuAMenu : Form
     {
-        static readonly Log.LogType errorLogType = (Log.LogType)10;
+        static readonly Log.LogType errorLogType = Log.LogType.Menu;
 
         string actType = string.Empty;
         List<MenuParamModel> menuList;
@@ -111,7 +111,7 @@ namespace MenuRole.Forms
                         txtMenuPath.Text = treeItem.MenuPath;
                         // The file stores the enabled flag as "1" or "0"; any other value shows
                         // unchecked.
-                        ckbIsValid.Checked = treeItem.IsValid == "1" ? true : false;
+                        ckbIsValid.Checked = treeItem.IsValid == "1";
                         txtRoleNo.Text = treeItem.RoleNo;
                     }
                 }
@@ -192,8 +192,7 @@ namespace MenuRole.Forms
                 // 添加
                 if (actType == "add")
                 {
-                    bool IsExistNo = IsExistMenuNo(txtMenuNo.Text);
-                    if (IsExistNo)
+                    if (IsExistMenuNo(txtMenuNo.Text))
                     {
                         MessageBox.Show("存在相同的编号");
                         return;
@@ -207,8 +206,7 @@ namespace MenuRole.Forms
                         MessageBox.Show("请先填写权限编号");
                         return;
                     }
-                    bool isExistRoleNo = IsExistRoleNo(txtRoleNo.Text);
-                    if (isExistRoleNo)
+                    if (IsExistRoleNo(txtRoleNo.Text))
                     {
                         MessageBox.Show("存在相同的权限编号");
                         return;
@@ -225,7 +223,6 @@ namespace MenuRole.Forms
                     return;
                 }
                 MenuParamModel menuModel = new MenuParamModel();
-                string parentNo = cbxParentNo.SelectedValue == null ? "" : cbxParentNo.SelectedValue.ToString();
                 // The selected key is a numeric string, so it converts straight to the MenuType
                 // value.
                 menuModel.Type = (MenuType)Convert.ToInt32(cbxType.SelectedValue);
@@ -331,7 +328,6 @@ namespace MenuRole.Forms
         // 是否存在同权限编号
         bool IsExistRoleNo(string roleNo)
         {
-            bool IsExistRoleNo = false;
             try
             {
                 // An empty permission number is reported as not existing.
@@ -374,7 +370,7 @@ namespace MenuRole.Forms
             {
                 Log.GetIns().WriteErrorLog(ex, errorLogType);
             }
-            return IsExistRoleNo;
+            return false;
         }
 
         // 是否存在相同菜单编号
@@ -419,28 +415,28 @@ namespace MenuRole.Forms
         }
 
         // 获取创建的节点
-        void GetCreateXmlNodel(XmlNodeList nodelist,TreeListViewItemModel parentTree,ref XmlNode createXmlNode)
+        void GetCreateXmlNode(XmlNodeList nodelist,TreeListViewItemModel parentTree,ref XmlNode createXmlNode)
         {
             try
             {
-                TreeListViewItemModel tvParenItemModel = new TreeListViewItemModel();
+                TreeListViewItemModel tvParentItemModel = new TreeListViewItemModel();
                 // An empty MenuNo passed in as parentTree makes the climb stop at the root node of
                 // treeItem's branch.
-                GetParentTree(treeItem, parentTree.MenuNo, ref tvParenItemModel);
+                GetParentTree(treeItem, parentTree.MenuNo, ref tvParentItemModel);
                 for (int i = 0; i < nodelist.Count; i++)
                 {
                     XmlNode nl = nodelist[i];
                     // Descends the XML by following MenuNo attributes, one level per recursion,
                     // until it reaches the element whose number equals treeItem.Name; that element
                     // is returned through createXmlNode.
-                    if (nl.Attributes != null && nl.Attributes["MenuNo"].Value.ToLower() == tvParenItemModel.MenuNo.ToLower())
+                    if (nl.Attributes != null && nl.Attributes["MenuNo"].Value.ToLower() == tvParentItemModel.MenuNo.ToLower())
                     {
-                        if (tvParenItemModel.MenuNo.ToLower() == treeItem.Name.ToLower())
+                        if (tvParentItemModel.MenuNo.ToLower() == treeItem.Name.ToLower())
                         {
                             createXmlNode = nl;
                         }
                         else
-                            GetCreateXmlNodel(nl.ChildNodes, tvParenItemModel, ref createXmlNode);
+                            GetCreateXmlNode(nl.ChildNodes, tvParentItemModel, ref createXmlNode);
                     }
                 }
             }
@@ -462,11 +458,11 @@ namespace MenuRole.Forms
                 // 顶级父节点
                 if (cbxParentNo.SelectedValue.ToString().ToLower() == treeItem.MenuNo.ToLower())
                 {
-                    TreeListViewItemModel tvParenItemModel = new TreeListViewItemModel();
-                    tvParenItemModel.MenuNo = string.Empty; 
+                    TreeListViewItemModel tvParentItemModel = new TreeListViewItemModel();
+                    tvParentItemModel.MenuNo = string.Empty; 
                     XmlNodeList nodeList = xe.ChildNodes;
                     XmlNode createXmlNode = null;
-                    GetCreateXmlNodel(nodeList, tvParenItemModel, ref createXmlNode);
+                    GetCreateXmlNode(nodeList, tvParentItemModel, ref createXmlNode);
                     if (createXmlNode != null)
                     {
                         CreateNodeChild(xmlDocument, menuModel, createXmlNode);
@@ -519,11 +515,11 @@ namespace MenuRole.Forms
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.Load(MenuCommon.xmlFilePathMenu);
                 XmlElement xe = xmlDoc.DocumentElement;
-                TreeListViewItemModel tvParenItemModel = new TreeListViewItemModel();
-                tvParenItemModel.MenuNo = string.Empty;
+                TreeListViewItemModel tvParentItemModel = new TreeListViewItemModel();
+                tvParentItemModel.MenuNo = string.Empty;
                 XmlNodeList nodeList = xe.ChildNodes;
                 XmlNode createXmlNode = null;
-                GetCreateXmlNodel(nodeList, tvParenItemModel, ref createXmlNode);
+                GetCreateXmlNode(nodeList, tvParentItemModel, ref createXmlNode);
                 // Attributes are changed only when the located element's number equals the edited
                 // node's number; otherwise the file is saved unchanged.
                 if (createXmlNode != null)
