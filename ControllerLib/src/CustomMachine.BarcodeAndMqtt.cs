@@ -436,7 +436,7 @@ namespace ControllerLib.Business.Component
                                         }
                                         else if (item.Byte == 2)
                                         {
-                                            items[i].Value = (int)(dicValue.Values.ElementAt(i) > 90 ? 90 : dicValue.Values.ElementAt(i));
+                                            items[i].Value = dicValue.Values.ElementAt(i) > 90 ? 90 : dicValue.Values.ElementAt(i);
                                         }
                                     }
                                     break;

@@ -288,7 +288,7 @@ namespace ControllerLib.Business.Component
                     if (systemConfig["UseModbusInterface"] == "Y")
                     {
                         // This local list hides the arrLog field. Only this log call uses it.
-                        System.Collections.ArrayList arrLog = new ArrayList();
+                        ArrayList arrLog = new ArrayList();
                         arrLog.Add("加载Modbus");
                         new Common.Log().WriteReadmeLog(arrLog, Common.Log.LogType.Warning, "Modbus");
                         // The handler is attached before the server starts, so a remote dispatch
@@ -330,7 +330,7 @@ namespace ControllerLib.Business.Component
         {
             try
             {
-                System.Collections.ArrayList arrLog = new ArrayList();
+                ArrayList arrLog = new ArrayList();
                 arrLog.Add("远程派工");
                 new Common.Log().WriteReadmeLog(arrLog, Common.Log.LogType.Warning, "Station");
                 UpdateWorkOrderSchedule();//更新数据库中工单配方界面信息

@@ -34,7 +34,7 @@ namespace ControllerLib.Business.Component
         /// <summary>
         /// A shared lock object for callers that guard list access across threads.
         /// </summary>
-        public static object ListLock = new object() { };
+        public static object ListLock = new object();
 
         #endregion
         #region   应用设置
